@@ -32,7 +32,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Connections
             // MECMServer is set before MECM_Connect_Background, which takes no arguments, is
             // called.
             MainTabView.SaveSettings(("MECMServer", MECM_ConnectServer.Text));
-            Notifications.Raise("Checking connection status.", AlertLevel.Information);
+            Notifications.Raise("Checking connection status.", AlertLevel.Info);
             MECM_Tools_Class.MECMServer = MECM_ConnectServer.Text;
             MECM_Tools_Class.MECM_Connect_Background();
         }

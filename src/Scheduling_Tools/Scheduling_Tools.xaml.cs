@@ -1,7 +1,7 @@
 using Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine;
-using MECM_Tools_V4_Plugin.Common.PluginDefaults;
+using MECM_Tools_V4_Plugin.Common;
+using static MECM_Tools_V4_Plugin.Common.PluginDefaults;
 using STCM.Core.Resources.Services;
-using STCM.Core.Resources.STCM.Core.Resources.Services;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
