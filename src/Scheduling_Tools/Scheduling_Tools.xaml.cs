@@ -202,6 +202,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     var listItem = new ListBoxItem
                     {
                         Content = item.DisplayName,
+                        ToolTip = item.ToolTip,
                         Tag = item
                     };
 
@@ -427,6 +428,11 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
 
         private void UpdateOutputDisplay()
         {
+            Output_Display_Listbox.Items.Clear();
+            foreach (var line in OutputLines)
+            {
+                Output_Display_Listbox.Items.Add(line);
+            }
         }
 
         /// <summary>
@@ -479,6 +485,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
         private void Clear_Output_Click(object sender, RoutedEventArgs e)
         {
             OutputLines.Clear();
+            UpdateOutputDisplay();
             NotificationService.Notifications.Raise("Output cleared.", NotificationService.AlertLevel.Info, "STCM Alert", null, false, true);
         }
 
@@ -495,6 +502,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
         private void Clear_Form_Click(object sender, RoutedEventArgs e)
         {
             OutputLines.Clear();
+            UpdateOutputDisplay();
             SelectedProducts.Clear();
             SelectedComputerCollections.Clear();
             SelectedUserCollections.Clear();
