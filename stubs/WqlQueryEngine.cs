@@ -48,7 +48,7 @@ namespace Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine
 
         private readonly Dictionary<string, List<Dictionary<string, JsonElement>>> classes;
 
-        public WqlQueryProcessor(Dictionary<string, List<Dictionary<string, JsonElement>>> classes)
+        internal WqlQueryProcessor(Dictionary<string, List<Dictionary<string, JsonElement>>> classes)
         {
             this.classes = new Dictionary<string, List<Dictionary<string, JsonElement>>>(classes, StringComparer.OrdinalIgnoreCase);
         }

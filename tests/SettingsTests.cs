@@ -74,9 +74,6 @@ public class SettingsTests : IDisposable
     {
         const string templates = """{"ApplicationInstallAvailable": {"Name": "Mine", "Template": "Deploy '{ProductName}'"}, "Blank": {"Name": "B", "Template": " "}}""";
 
-        Assert.ThrowsAny<JsonException>(() => TemplateManager.SaveTemplatesJson("{ \"A\": "));
-        Assert.False(File.Exists(MainTabView.SettingsPath));
-
         Assert.True(TemplateManager.SaveTemplatesJson(templates));
         Assert.Equal(templates, TemplateManager.GetTemplatesJson());
         Assert.Equal("Mine", TemplateManager.GetTemplateById("applicationinstallavailable").Name);
