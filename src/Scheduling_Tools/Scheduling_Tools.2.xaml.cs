@@ -1,4 +1,5 @@
 using MECM_Tools_V4_Plugin.Services;
+using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -306,10 +307,10 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                 .Replace("{ProductName}", product.Name)
                 .Replace("{ProgramName}", product.ProgramName)
                 .Replace("{CollectionID}", collection.ItemID)
-                .Replace("{CollectionName}", collection.DisplayName)
-                .Replace("{AvailableDate}", DateTime.Parse(AvailableDate.Text).Date.ToShortDateString())
+                .Replace("{CollectionName}", collection.Name)
+                .Replace("{AvailableDate}", DateTime.ParseExact(AvailableDate.Text, "M/d/yyyy", CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces).Date.ToShortDateString())
                 .Replace("{AvailableTime}", AvailableTime.Text)
-                .Replace("{DeadlineDate}", DateTime.Parse(DeadlineDate.Text).Date.ToShortDateString())
+                .Replace("{DeadlineDate}", DateTime.ParseExact(DeadlineDate.Text, "M/d/yyyy", CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces).Date.ToShortDateString())
                 .Replace("{DeadlineTime}", DeadlineTime.Text)
                 .Replace("{TimeBase}", useUTC)
                 .Replace("{DeployAction}", DeployAction.Text)
@@ -337,10 +338,9 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     // the line. Lines built by Add_Schedule_Button_Click begin with
                     // "[TemplateName] " instead, and that form is handled on the next line.
                     string line = Regex.Replace(fullLine, @"^\[\d+:\s*\[.*?\]\s*", "");
-                    // This keeps only the text after the last ']' once every '[' is removed. For
-                    // example, "[App Install Required] Cmd -X" becomes "App Install Required] Cmd
-                    // -X", and its last ']'-separated part, "Cmd -X", is kept after trimming.
-                    line = line.Replace("[", "").Split(']')[line.Split(']').Length - 1].TrimStart();
+                    // This strips the leading "[TemplateName] " alone, so brackets inside the command
+                    // stay. For example, "[App Install Required] Cmd -X '[a]'" becomes "Cmd -X '[a]'".
+                    line = Regex.Replace(line, @"^\[[^\]]*\]\s*", "");
                     scriptLines.Add(line);
                 }
 
@@ -384,8 +384,10 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
             Product_Search_TextBox.Text = "";
             Collection_Search_TextBox.Text = "";
             // Setting index 0 raises SelectionChanged only when another product type was selected,
-            // which reloads the Application list. Otherwise the product items stay as they were.
+            // which reloads the Application list. Otherwise the product items stay, and the filter
+            // is applied again so that the emptied search shows them all.
             ProductType_ComboBox.SelectedIndex = 0;
+            Filter_Products();
             TimeBaseOn.SelectedIndex = 0;
             DeployAction.SelectedIndex = 0;
             DeployPurpose.SelectedIndex = 0;
@@ -422,6 +424,10 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
         }
         private void Computer_CollectionRefresher_RunWorkerCompleted(object? sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+                Notifications.Raise("Error refreshing Computer Collection List.\r\n" + e.Error.Message, AlertLevel.Warning);
+            // Cleared here too, so that two refreshes that overlap don't both add their rows.
+            Computer_Collections_Display_Listbox.Items.Clear();
             foreach (var item in Computer_CollectionList)
             {
                 var lbi = new ListBoxItem { Content = item.DisplayName, Tag = item };
@@ -436,9 +442,9 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
             if (!MECM_Tools_Class.isMECM_Connected())
                 return;
 
-            // The cache is cleared just before querying, so results are never appended to an
-            // earlier refresh.
-            Computer_CollectionList.Clear();
+            // The results go to a new list that replaces the cache only once the query has
+            // finished, so the UI thread and another refresh never see it half built.
+            var collections = new List<List_Info>();
             // CollectionType 2 selects device collections and 1 selects user collections. Rows
             // come back sorted by name, and that order is kept in the list box.
             var results = MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(
@@ -454,8 +460,9 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ItemID = obj.PropertyList["CollectionID"] ?? "",
                     ToolTip = obj.PropertyList["Comment"] ?? ""
                 };
-                Computer_CollectionList.Add(info);
+                collections.Add(info);
             }
+            Computer_CollectionList = collections;
         }
 
         private void Refresh_User_Collection_List()
@@ -469,6 +476,10 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
         }
         private void User_CollectionRefresher_RunWorkerCompleted(object? sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+                Notifications.Raise("Error refreshing User Collection List.\r\n" + e.Error.Message, AlertLevel.Warning);
+            // Cleared here too, so that two refreshes that overlap don't both add their rows.
+            User_Collections_Display_Listbox.Items.Clear();
             foreach (var item in User_CollectionList)
             {
                 var lbi = new ListBoxItem { Content = item.DisplayName, Tag = item };
@@ -481,7 +492,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
             if (!MECM_Tools_Class.isMECM_Connected())
                 return;
 
-            User_CollectionList.Clear();
+            var collections = new List<List_Info>();
             var results = MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(
                 "SELECT * FROM SMS_Collection WHERE CollectionType = 1 ORDER BY Name")
                 as Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlQueryResultsObject;
@@ -495,8 +506,9 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ItemID = obj.PropertyList["CollectionID"] ?? "",
                     ToolTip = obj.PropertyList["Comment"] ?? ""
                 };
-                User_CollectionList.Add(info);
+                collections.Add(info);
             }
+            User_CollectionList = collections;
         }
         #endregion Collections
 
@@ -513,6 +525,8 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
         }
         private void ApplicationRefresher_RunWorkerCompleted(object? sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+                Notifications.Raise("Error refreshing Applications List.\r\n" + e.Error.Message, AlertLevel.Warning);
             // The shared product list box is refilled from this cache and the current search text
             // is applied again.
             PopulateProductListBox(ApplicationsList);
@@ -522,7 +536,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
             if (!MECM_Tools_Class.isMECM_Connected())
                 return;
 
-            ApplicationsList.Clear();
+            var applications = new List<List_Info>();
             var results = MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(
                 "SELECT * FROM SMS_ApplicatioRaisetest WHERE LocalizedDisplayName NOT LIKE '%_DECOM_%' ORDER BY LocalizedDisplayName")
                 as Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlQueryResultsObject;
@@ -536,8 +550,9 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ItemID = obj.PropertyList["CI_UniqueID"] ?? "",
                     ToolTip = obj.PropertyList["LocalizedDescription"] ?? ""
                 };
-                ApplicationsList.Add(info);
+                applications.Add(info);
             }
+            ApplicationsList = applications;
         }
 
 
@@ -552,6 +567,8 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
         }
         private void PackageRefresher_RunWorkerCompleted(object? sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+                Notifications.Raise("Error refreshing Packages List.\r\n" + e.Error.Message, AlertLevel.Warning);
             PopulateProductListBox(PackagesList);
         }
         private void PackageRefresher_DoWork(object? sender, System.ComponentModel.DoWorkEventArgs e)
@@ -559,7 +576,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
             if (!MECM_Tools_Class.isMECM_Connected())
                 return;
 
-            PackagesList.Clear();
+            var packages = new List<List_Info>();
             var results = MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(
                 "SELECT * FROM SMS_Program WHERE PackageName NOT LIKE '%_DECOM_%' ORDER BY PackageName")
                 as Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlQueryResultsObject;
@@ -574,8 +591,9 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ProgramName = obj.PropertyList["ProgramName"] ?? "",
                     ToolTip = obj.PropertyList["Description"] ?? ""
                 };
-                PackagesList.Add(info);
+                packages.Add(info);
             }
+            PackagesList = packages;
         }
 
         private void Refresh_TaskSequence_List()
@@ -589,6 +607,8 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
         }
         private void TaskSequenceRefresher_RunWorkerCompleted(object? sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+                Notifications.Raise("Error refreshing Task Sequences List.\r\n" + e.Error.Message, AlertLevel.Warning);
             PopulateProductListBox(TaskSequencesList);
         }
         private void TaskSequenceRefresher_DoWork(object? sender, System.ComponentModel.DoWorkEventArgs e)
@@ -596,7 +616,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
             if (!MECM_Tools_Class.isMECM_Connected())
                 return;
 
-            TaskSequencesList.Clear();
+            var taskSequences = new List<List_Info>();
             var results = MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(
                 "SELECT * FROM SMS_TaskSequencePackage WHERE Name NOT LIKE '%_DECOM_%' ORDER BY Name")
                 as Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlQueryResultsObject;
@@ -610,8 +630,9 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ItemID = obj.PropertyList["PackageID"] ?? "",
                     ToolTip = obj.PropertyList["Description"] ?? ""
                 };
-                TaskSequencesList.Add(info);
+                taskSequences.Add(info);
             }
+            TaskSequencesList = taskSequences;
         }
         #endregion Products
 

@@ -5,6 +5,7 @@ using STCM.Core.Resources.Services;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Windows;
@@ -25,8 +26,8 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
         /// </summary>
         private bool IsRebuildingFilteredLists;
         /// <summary>
-        /// These are filled by BackgroundWorker threads and read on the UI thread after each worker
-        /// completes.
+        /// Each is built as a new list by a BackgroundWorker thread and replaced whole when its
+        /// query has finished, so the UI thread never reads a list while it is being filled.
         /// </summary>
         private List<List_Info> Computer_CollectionList = new List<List_Info>();
         private List<List_Info> User_CollectionList = new List<List_Info>();
@@ -408,16 +409,16 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
 
             // Placeholders are plain text replacements, so anything not listed stays literally in
             // the command. ProgramName is only filled for packages. For other types it is null,
-            // and string.Replace with a null value removes {ProgramName}. DateTime.Parse uses the
-            // current culture and throws on unparsable text. The caller's catch reports that
-            // error.
+            // and string.Replace with a null value removes {ProgramName}. The dates are read in the
+            // month-first form that the date buttons write, whatever the culture's own order, and
+            // unparsable text throws. The caller's catch reports that error.
             string command = processedTemplate.Replace("{ProductName}", product.Name)
                                               .Replace("{ProgramName}", product.ProgramName)
                                               .Replace("{CollectionID}", collection.ItemID)
                                               .Replace("{CollectionName}", collection.Name)
-                                              .Replace("{AvailableDate}", DateTime.Parse(AvailableDate.Text).Date.ToShortDateString())
+                                              .Replace("{AvailableDate}", DateTime.ParseExact(AvailableDate.Text, "M/d/yyyy", CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces).Date.ToShortDateString())
                                               .Replace("{AvailableTime}", AvailableTime.Text)
-                                              .Replace("{DeadlineDate}", DateTime.Parse(DeadlineDate.Text).Date.ToShortDateString())
+                                              .Replace("{DeadlineDate}", DateTime.ParseExact(DeadlineDate.Text, "M/d/yyyy", CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces).Date.ToShortDateString())
                                               .Replace("{DeadlineTime}", DeadlineTime.Text)
                                               .Replace("{TimeBase}", timeBase)
                                               .Replace("{DeployAction}", DeployAction.Text)
@@ -456,10 +457,9 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     // Strips a leading "[digits: [name]" prefix if present. Lines added by Add
                     // Schedule start with "[name] " instead, and the next line handles those.
                     string cleanedLine = Regex.Replace(line, @"^\[\d+:\s*\[.*?\]\s*", ""); // Remove [###: [templatename]
-                    // Drops every '[' and keeps only the text after the last ']', trimmed. For
-                    // example, "[AppInstallAvailable] New-X -Name 'A'" becomes "New-X -Name 'A'".
-                    // Any ']' inside a command also cuts off everything before it.
-                    cleanedLine = cleanedLine.Replace("[", "").Split(']')[cleanedLine.Split(']').Length - 1].TrimStart();
+                    // Strips the leading "[name] " prefix alone. For example,
+                    // "[AppInstallAvailable] New-X -Name 'A [x64]'" becomes "New-X -Name 'A [x64]'".
+                    cleanedLine = Regex.Replace(cleanedLine, @"^\[[^\]]*\]\s*", "");
 
                     cleanedCommands.Add(cleanedLine);
                 }
@@ -559,6 +559,11 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
         /// </summary>
         private void Computer_CollectionRefresher_RunWorkerCompleted(object? sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                NotificationService.Notifications.Raise($"Error refreshing Computer Collection List.\r\n{e.Error.Message}", NotificationService.AlertLevel.Warning, "STCM Alert", null, false, true);
+            }
+
             Filter_Collections();
         }
 
@@ -569,7 +574,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
             // Runs on a worker thread, so the list box is not touched here. The UI is rebuilt in
             // RunWorkerCompleted on the UI thread. When not connected, this returns early and
             // keeps the previous list, which the completion handler shows again.
-            Computer_CollectionList.Clear();
+            List<List_Info> collections = new List<List_Info>();
 
             //Query for all Device Collections in the environment, Comment included
             foreach (WqlResultObject result in MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Collection WHERE CollectionType = 2 ORDER BY Name") as WqlQueryResultsObject)
@@ -582,8 +587,10 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ToolTip = result.PropertyList["Comment"] ?? ""
                 };
 
-                Computer_CollectionList.Add(Add);
+                collections.Add(Add);
             }
+
+            Computer_CollectionList = collections;
         }
 
         private void Refresh_User_Collection_List()
@@ -600,6 +607,11 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
 
         private void User_CollectionRefresher_RunWorkerCompleted(object? sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                NotificationService.Notifications.Raise($"Error refreshing User Collection List.\r\n{e.Error.Message}", NotificationService.AlertLevel.Warning, "STCM Alert", null, false, true);
+            }
+
             Filter_Collections();
         }
 
@@ -607,7 +619,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
         {
             if (MECM_Tools_Class.isMECM_Connected() == false) { return; }
 
-            User_CollectionList.Clear();
+            List<List_Info> collections = new List<List_Info>();
 
             //Query for all User Collections in the environment, Comment included
             foreach (WqlResultObject result in MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Collection WHERE CollectionType = 1 ORDER BY Name") as WqlQueryResultsObject)
@@ -620,8 +632,10 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ToolTip = result.PropertyList["Comment"] ?? ""
                 };
 
-                User_CollectionList.Add(Add);
+                collections.Add(Add);
             }
+
+            User_CollectionList = collections;
         }
 
         // Refresh Products
@@ -639,6 +653,11 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
 
         private void ApplicationRefresher_RunWorkerCompleted(object? sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                NotificationService.Notifications.Raise($"Error refreshing Applications List.\r\n{e.Error.Message}", NotificationService.AlertLevel.Warning, "STCM Alert", null, false, true);
+            }
+
             PopulateProductListBox(ApplicationsList);
         }
 
@@ -646,7 +665,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
         {
             if (MECM_Tools_Class.isMECM_Connected() == false) { return; }
 
-            ApplicationsList.Clear();
+            List<List_Info> applications = new List<List_Info>();
 
             // In WQL LIKE, '_' matches any single character. So this excludes any name containing
             // DECOM with at least one character on each side. IsLatest limits results to the
@@ -661,8 +680,10 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ToolTip = result.PropertyList["LocalizedDescription"] ?? ""
                 };
 
-                ApplicationsList.Add(Add);
+                applications.Add(Add);
             }
+
+            ApplicationsList = applications;
         }
 
         private void Refresh_Package_List()
@@ -679,6 +700,11 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
 
         private void PackageRefresher_RunWorkerCompleted(object? sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                NotificationService.Notifications.Raise($"Error refreshing Packages List.\r\n{e.Error.Message}", NotificationService.AlertLevel.Warning, "STCM Alert", null, false, true);
+            }
+
             PopulateProductListBox(PackagesList);
         }
 
@@ -686,7 +712,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
         {
             if (MECM_Tools_Class.isMECM_Connected() == false) { return; }
 
-            PackagesList.Clear();
+            List<List_Info> packages = new List<List_Info>();
 
             // Queries programs, not packages, so a package with several programs gives one entry
             // per program. This is the only query that fills ProgramName.
@@ -701,8 +727,10 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ToolTip = result.PropertyList["Description"] ?? ""
                 };
 
-                PackagesList.Add(Add);
+                packages.Add(Add);
             }
+
+            PackagesList = packages;
         }
 
         private void Refresh_TaskSequence_List()
@@ -719,6 +747,11 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
 
         private void TaskSequenceRefresher_RunWorkerCompleted(object? sender, RunWorkerCompletedEventArgs e)
         {
+            if (e.Error != null)
+            {
+                NotificationService.Notifications.Raise($"Error refreshing Task Sequences List.\r\n{e.Error.Message}", NotificationService.AlertLevel.Warning, "STCM Alert", null, false, true);
+            }
+
             PopulateProductListBox(TaskSequencesList);
         }
 
@@ -726,7 +759,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
         {
             if (MECM_Tools_Class.isMECM_Connected() == false) { return; }
 
-            TaskSequencesList.Clear();
+            List<List_Info> taskSequences = new List<List_Info>();
 
             foreach (WqlResultObject result in MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_TaskSequencePackage WHERE Name NOT LIKE '%_DECOM_%' ORDER BY Name") as WqlQueryResultsObject)
             {
@@ -739,15 +772,17 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ToolTip = result.PropertyList["Description"] ?? ""
                 };
 
-                TaskSequencesList.Add(Add);
+                taskSequences.Add(Add);
             }
+
+            TaskSequencesList = taskSequences;
         }
 
         // Date/Time Handling
         private void Reset_Deadlines()
         {
             // In a custom format, '/' is replaced by the current culture's date separator. The
-            // text is later read back by DateTime.Parse in the same culture.
+            // text is later read back in the same format and culture.
             AvailableDate.Text = DateTime.Today.ToString("MM/dd/yyyy");
             AvailableTime.Text = BaseTime.Text;
 
