@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json;
+using MECM_Tools_V4_Plugin.Views;
 
 namespace MECM_Tools_V4_Plugin.Common;
 
@@ -14,7 +15,7 @@ public static class SearchTypeManager
 {
     public static string GetSearchTypesJson()
     {
-        return global::MECM_Tools_V4_Plugin.Views.MainTabView.GetSetting<string>(
+        return MainTabView.GetSetting<string>(
             "SearchTypes",
             PluginDefaults.GetDefault("SearchTypes"));
     }
@@ -53,7 +54,7 @@ public static class SearchTypeManager
         // The result is discarded, so invalid JSON throws and nothing is saved; otherwise the raw
         // text, incomplete entries included, is stored.
         Parse(json);
-        return global::MECM_Tools_V4_Plugin.Views.MainTabView.SaveSettings(
+        return MainTabView.SaveSettings(
             ("SearchTypes", json));
     }
 }
