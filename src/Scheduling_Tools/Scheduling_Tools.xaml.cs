@@ -579,7 +579,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
             //Query for all Device Collections in the environment, Comment included
             foreach (WqlResultObject result in MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Collection WHERE CollectionType = 2 ORDER BY Name") as WqlQueryResultsObject)
             {
-                List_Info Add = new()
+                List_Info info = new()
                 {
                     Name = result.PropertyList["Name"] ?? "",
                     DisplayName = result.PropertyList["Name"] + " - (" + result.PropertyList["MemberCount"] + ")",
@@ -587,7 +587,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ToolTip = result.PropertyList["Comment"] ?? ""
                 };
 
-                collections.Add(Add);
+                collections.Add(info);
             }
 
             Computer_CollectionList = collections;
@@ -624,7 +624,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
             //Query for all User Collections in the environment, Comment included
             foreach (WqlResultObject result in MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Collection WHERE CollectionType = 1 ORDER BY Name") as WqlQueryResultsObject)
             {
-                List_Info Add = new()
+                List_Info info = new()
                 {
                     Name = result.PropertyList["Name"] ?? "",
                     DisplayName = result.PropertyList["Name"] + " - (" + result.PropertyList["MemberCount"] + ")",
@@ -632,7 +632,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ToolTip = result.PropertyList["Comment"] ?? ""
                 };
 
-                collections.Add(Add);
+                collections.Add(info);
             }
 
             User_CollectionList = collections;
@@ -672,7 +672,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
             // current revision of each application.
             foreach (WqlResultObject result in MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Application WHERE LocalizedDisplayName NOT LIKE '%_DECOM_%' AND IsLatest = 'TRUE' ORDER BY LocalizedDisplayName") as WqlQueryResultsObject)
             {
-                List_Info Add = new()
+                List_Info info = new()
                 {
                     Name = result.PropertyList["LocalizedDisplayName"] ?? "",
                     DisplayName = result.PropertyList["LocalizedDisplayName"] + " - (" + result.PropertyList["SoftwareVersion"] + ")",
@@ -680,7 +680,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ToolTip = result.PropertyList["LocalizedDescription"] ?? ""
                 };
 
-                applications.Add(Add);
+                applications.Add(info);
             }
 
             ApplicationsList = applications;
@@ -718,7 +718,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
             // per program. This is the only query that fills ProgramName.
             foreach (WqlResultObject result in MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_Program WHERE PackageName NOT LIKE '%_DECOM_%' ORDER BY PackageName") as WqlQueryResultsObject)
             {
-                List_Info Add = new()
+                List_Info info = new()
                 {
                     Name = result.PropertyList["PackageName"] ?? "",
                     DisplayName = result.PropertyList["PackageName"] + ":" + result.PropertyList["ProgramName"] + " - (" + result.PropertyList["PackageVersion"] + ")",
@@ -727,7 +727,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ToolTip = result.PropertyList["Description"] ?? ""
                 };
 
-                packages.Add(Add);
+                packages.Add(info);
             }
 
             PackagesList = packages;
@@ -764,7 +764,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
             foreach (WqlResultObject result in MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery("SELECT * FROM SMS_TaskSequencePackage WHERE Name NOT LIKE '%_DECOM_%' ORDER BY Name") as WqlQueryResultsObject)
             {
                 // Task sequences show their bare name, without a version suffix.
-                List_Info Add = new()
+                List_Info info = new()
                 {
                     Name = result.PropertyList["Name"] ?? "",
                     DisplayName = result.PropertyList["Name"] ?? "",
@@ -772,7 +772,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                     ToolTip = result.PropertyList["Description"] ?? ""
                 };
 
-                taskSequences.Add(Add);
+                taskSequences.Add(info);
             }
 
             TaskSequencesList = taskSequences;
