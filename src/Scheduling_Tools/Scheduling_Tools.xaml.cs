@@ -344,13 +344,13 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
                 // Builds the template id by removing spaces from the type and appending action and
                 // purpose. For example, "Task Sequence" + "Install" + "Required" gives
                 // "TaskSequenceInstallRequired".
-                string requiredTemplateName = selectedType.Replace(" ", "") + selectedAction + selectedPurpose;
+                string templateId = selectedType.Replace(" ", "") + selectedAction + selectedPurpose;
 
-                DeploymentTemplateSetting template = TemplateManager.GetTemplateById(requiredTemplateName);
+                DeploymentTemplateSetting template = TemplateManager.GetTemplateById(templateId);
 
                 if (template == null)
                 {
-                    NotificationService.Notifications.Raise($"No matching template found for {requiredTemplateName} ({selectedType} - {selectedAction} - {selectedPurpose})",NotificationService.AlertLevel.Warning, "STCM Alert", null, false, true);
+                    NotificationService.Notifications.Raise($"No matching template found for {templateId} ({selectedType} - {selectedAction} - {selectedPurpose})",NotificationService.AlertLevel.Warning, "STCM Alert", null, false, true);
                     return;
                 }
 
