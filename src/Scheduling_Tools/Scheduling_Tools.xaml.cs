@@ -412,19 +412,17 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
             // and string.Replace with a null value removes {ProgramName}. The dates are read in the
             // month-first form that the date buttons write, whatever the culture's own order, and
             // unparsable text throws. The caller's catch reports that error.
-            string command = processedTemplate.Replace("{ProductName}", product.Name)
-                                              .Replace("{ProgramName}", product.ProgramName)
-                                              .Replace("{CollectionID}", collection.ItemID)
-                                              .Replace("{CollectionName}", collection.Name)
-                                              .Replace("{AvailableDate}", DateTime.ParseExact(AvailableDate.Text, "M/d/yyyy", CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces).Date.ToShortDateString())
-                                              .Replace("{AvailableTime}", AvailableTime.Text)
-                                              .Replace("{DeadlineDate}", DateTime.ParseExact(DeadlineDate.Text, "M/d/yyyy", CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces).Date.ToShortDateString())
-                                              .Replace("{DeadlineTime}", DeadlineTime.Text)
-                                              .Replace("{TimeBase}", timeBase)
-                                              .Replace("{DeployAction}", DeployAction.Text)
-                                              .Replace("{DeployPurpose}", DeployPurpose.Text);
-
-            return command;
+            return processedTemplate.Replace("{ProductName}", product.Name)
+                                    .Replace("{ProgramName}", product.ProgramName)
+                                    .Replace("{CollectionID}", collection.ItemID)
+                                    .Replace("{CollectionName}", collection.Name)
+                                    .Replace("{AvailableDate}", DateTime.ParseExact(AvailableDate.Text, "M/d/yyyy", CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces).Date.ToShortDateString())
+                                    .Replace("{AvailableTime}", AvailableTime.Text)
+                                    .Replace("{DeadlineDate}", DateTime.ParseExact(DeadlineDate.Text, "M/d/yyyy", CultureInfo.CurrentCulture, DateTimeStyles.AllowWhiteSpaces).Date.ToShortDateString())
+                                    .Replace("{DeadlineTime}", DeadlineTime.Text)
+                                    .Replace("{TimeBase}", timeBase)
+                                    .Replace("{DeployAction}", DeployAction.Text)
+                                    .Replace("{DeployPurpose}", DeployPurpose.Text);
         }
 
         private void UpdateOutputDisplay()
@@ -804,15 +802,13 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
 
         private void SetAvailableNextCAB_Click(object sender, RoutedEventArgs e)
         {
-            DateTime nextCAB = GetNextCABDay(DateTime.Now, 1);
-            AvailableDate.Text = nextCAB.ToString("MM/dd/yyyy");
+            AvailableDate.Text = GetNextCABDay(DateTime.Now, 1).ToString("MM/dd/yyyy");
             AvailableTime.Text = BaseTime.Text;
         }
 
         private void SetAvailableSecondCAB_Click(object sender, RoutedEventArgs e)
         {
-            DateTime nextCAB = GetNextCABDay(DateTime.Now, 2);
-            AvailableDate.Text = nextCAB.ToString("MM/dd/yyyy");
+            AvailableDate.Text = GetNextCABDay(DateTime.Now, 2).ToString("MM/dd/yyyy");
             AvailableTime.Text = BaseTime.Text;
         }
 
@@ -830,15 +826,13 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
 
         private void SetDeadlineNextCAB_Click(object sender, RoutedEventArgs e)
         {
-            DateTime nextCAB = GetNextCABDay(DateTime.Now, 1);
-            DeadlineDate.Text = nextCAB.ToString("MM/dd/yyyy");
+            DeadlineDate.Text = GetNextCABDay(DateTime.Now, 1).ToString("MM/dd/yyyy");
             DeadlineTime.Text = BaseTime.Text;
         }
 
         private void SetDeadlineSecondCAB_Click(object sender, RoutedEventArgs e)
         {
-            DateTime nextCAB = GetNextCABDay(DateTime.Now, 2);
-            DeadlineDate.Text = nextCAB.ToString("MM/dd/yyyy");
+            DeadlineDate.Text = GetNextCABDay(DateTime.Now, 2).ToString("MM/dd/yyyy");
             DeadlineTime.Text = BaseTime.Text;
         }
 
