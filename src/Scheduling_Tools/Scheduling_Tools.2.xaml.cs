@@ -538,7 +538,7 @@ namespace MECM_Tools_V4_Plugin.Views.MECM_Tools.Scheduling_Tools
 
             var applications = new List<List_Info>();
             var results = MECM_Tools_Class.MECMConnection.QueryProcessor.ExecuteQuery(
-                "SELECT * FROM SMS_ApplicatioRaisetest WHERE LocalizedDisplayName NOT LIKE '%_DECOM_%' ORDER BY LocalizedDisplayName")
+                "SELECT * FROM SMS_Application WHERE LocalizedDisplayName NOT LIKE '%_DECOM_%' ORDER BY LocalizedDisplayName")
                 as Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlQueryResultsObject;
 
             foreach (Microsoft.ConfigurationManagement.ManagementProvider.WqlQueryEngine.WqlResultObject obj in results)
